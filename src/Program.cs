@@ -16,10 +16,10 @@ namespace UpdateFix
         /// install folder.
         /// </summary>
         static readonly string ScriptRoot = Directory.GetCurrentDirectory();
-        static readonly string StagingFolder = $"{ScriptRoot}\\staged-update";
-        static readonly string UpdateVersionPath = $"{ScriptRoot}\\update-version.json";
-        static readonly string UpdatesPath = $"{ScriptRoot}\\App\\updates";
-        static readonly string NodeModulesPath = $"{ScriptRoot}\\node_modules\\";
+        static readonly string StagingFolder = Path.Combine(ScriptRoot, "staged-update");
+        static readonly string UpdateVersionPath = Path.Combine(ScriptRoot, "update-version.json");
+        static readonly string UpdatesPath = Path.Combine(ScriptRoot, "App", "updates");
+        static readonly string NodeModulesPath = Path.Combine(ScriptRoot, "node_modules") + Path.DirectorySeparatorChar;
         static readonly string UpdateFixName = "UpdateFix.exe";
         static readonly string NodeModulesPrefix = "node_modules/";
 
