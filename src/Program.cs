@@ -29,10 +29,9 @@ namespace UpdateFix
         /// </summary>
         public static string[] versionsToInstall = null;
 
-        static void Main(string[] f)
+        static void Main(string[] args)
         {
-            if (HasIAProcesses()
-                )
+            if (HasIAProcesses())
             {
                 System.Console.WriteLine("");
                 System.Console.WriteLine("IA Desktop processes appear to be running. Please restart Windows before running UpdateFix.exe");
